@@ -822,4 +822,56 @@ namespace Resto.Front.Api.AlvaBex
         /// </summary>
         public List<Position> positions { get; set; }
     }
+
+    public class Position
+    {
+        public string name { get; set; }
+        public string externalUnitId { get; set; }
+        public decimal price { get; set; }
+        public decimal quantity { get; set; }
+    }
+
+    public class TransactionInfo : Response
+    {
+        public decimal maxMarkCanSpend { get; set; }
+        public decimal calculateToSpendMark { get; set; }
+        public bool smsVerificationMarkSpend { get; set; }
+        public bool customerIsUsePassword { get; set; }
+        public string customerCard { get; set; }
+        public string additionalMarkOnReceiptAlert { get; set; }
+        public string nextAdditionalMarkOnReceiptAlert { get; set; }
+        public string resultCash { get; set; }
+        public string resultMark { get; set; }
+        public SpendInfo zeroSpend { get; set; }
+        public SpendInfo notZeroSpend { get; set; }
+    }
+
+    /// <summary>
+    /// Расчет без списания баллов (zeroSpend) или со списанием (notZeroSpend)
+    /// </summary>
+    public class SpendInfo
+    {
+        public decimal totalDiscount { get; set; }
+        public List<string> resultCash { get; set; }
+        public List<string> resultMark { get; set; }
+        public List<string> cashierMassages { get; set; }
+        public List<PrintInfo> print { get; set; }
+    }
+
+    public class PrintInfo
+    {
+        public List<string> text { get; set; }
+        public string qrCode { get; set; }
+    }
+
+    public class BralaNoReigsterData
+    {
+        public string login { get; set; }
+        public string name { get; set; }
+        public string surname { get; set; }
+        public string patronymic { get; set; }
+        public string email { get; set; }
+        public string birthDate { get; set; }
+        public bool male { get; set; }
+    }
 }

@@ -18,7 +18,7 @@ namespace Resto.Front.Api.AlvaBex
         /// <param name="api_key">Ключ, полученный на странице настройки плагина в мерчанте "iiko.face".</param>
         /// <param name="error">Сообщение об ошибке в случае неудачной проверки соединения.</param>
         /// <returns>Информация о соединении между плагином и iiko.face.</returns>
-        public static BralaNo.Response Activate(string api_key, out string error)
+        public static Resto.Front.Api.AlvaBex.Response Activate(string api_key, out string error)
         {
             // Registers this terminal with the service. The store and cashbox ids sent here are
             // the ones later repeated in the BM-StoreId and BM-CashBoxId headers of every request.
@@ -36,7 +36,7 @@ namespace Resto.Front.Api.AlvaBex
                     title = PluginContext.Operations.GetHostTerminalPointsOfSale()[0].Name
                 }
             }, "POST", "iiko/activateApiKey", out error);
-            BralaNo.Response response = JsonConvert.DeserializeObject<BralaNo.Response>(json);
+            Resto.Front.Api.AlvaBex.Response response = JsonConvert.DeserializeObject<Resto.Front.Api.AlvaBex.Response>(json);
             return response;
 
         }
@@ -47,7 +47,7 @@ namespace Resto.Front.Api.AlvaBex
         /// <param name="search">Выражение, по которому производится поиск клиента.</param>
         /// <param name="error">Сообщение об ошибке, возникшей во время поиска клиента.</param>
         /// <returns>Информация о всех найденных клиентах BralaNo, подходящих под выражение для поиска.</returns>
-        public static BralaNo.SearchResponse Search(string search, out string error)
+        public static Resto.Front.Api.AlvaBex.SearchResponse Search(string search, out string error)
         {
             // The search text is passed unchanged, and the server decides which customer fields it
             // matches.
@@ -55,7 +55,7 @@ namespace Resto.Front.Api.AlvaBex
             {
                 search = search
             }, "POST", "iiko/search", out error);
-            BralaNo.SearchResponse response = JsonConvert.DeserializeObject<BralaNo.SearchResponse>(json);
+            Resto.Front.Api.AlvaBex.SearchResponse response = JsonConvert.DeserializeObject<Resto.Front.Api.AlvaBex.SearchResponse>(json);
             return response;
         }
 
@@ -65,7 +65,7 @@ namespace Resto.Front.Api.AlvaBex
         /// <param name="data">Данные о регистрации.</param>
         /// <param name="error">Сообщение об ошибке, возникшей во время регистрации.</param>
         /// <returns>Результат регистрации.</returns>
-        internal static BralaNo.Response Register(BralaNoReigsterData data, out string error, string code = null)
+        internal static Resto.Front.Api.AlvaBex.Response Register(BralaNoReigsterData data, out string error, string code = null)
         {
             // When code is null it is left out of the request entirely, rather than sent as null.
             string json = BralaNo.Send(new
@@ -73,7 +73,7 @@ namespace Resto.Front.Api.AlvaBex
                 data = data,
                 code = code
             }, "POST", "iiko/registerCustomer", out error);
-            BralaNo.Response response = JsonConvert.DeserializeObject<BralaNo.Response>(json);
+            Resto.Front.Api.AlvaBex.Response response = JsonConvert.DeserializeObject<Resto.Front.Api.AlvaBex.Response>(json);
             return response;
         }
 
@@ -87,7 +87,7 @@ namespace Resto.Front.Api.AlvaBex
         /// <param name="error">Сообщение об ошибке в случае неуспешного получения информации о возможности начисления и списания бонусов.</param>
         /// <returns>Возможность начисления и списания бонусов.</returns>
         [Obsolete]
-        public static BralaNo.TransactionInfo GetTransactionInfo(BralaNo.Customer client, List<BralaNo.Position> positions, string couponNumber, Decimal amount, out string error)
+        public static Resto.Front.Api.AlvaBex.TransactionInfo TransactionInfo(Resto.Front.Api.AlvaBex.Customer client, List<Resto.Front.Api.AlvaBex.Position> positions, string couponNumber, Decimal amount, out string error)
         {
             // The coupon and goods are passed as they are. A null coupon is omitted from the
             // request.
@@ -99,7 +99,7 @@ namespace Resto.Front.Api.AlvaBex
                 coupon = couponNumber,
                 sum = amount
             }, "POST", "iiko/getTransactionParameters", out error);
-            BralaNo.TransactionInfo transactionInfo = JsonConvert.DeserializeObject<BralaNo.TransactionInfo>(json);
+            Resto.Front.Api.AlvaBex.TransactionInfo transactionInfo = JsonConvert.DeserializeObject<Resto.Front.Api.AlvaBex.TransactionInfo>(json);
             return transactionInfo;
         }
 
@@ -114,7 +114,7 @@ namespace Resto.Front.Api.AlvaBex
         /// <param name="openTime">Время открытия документа продажи.</param>
         /// <param name="error">Сообщение об ошибке в случае неудачной отправки продажи.</param>
         /// <returns>Результат отправки продажи.</returns>
-        internal static BralaNo.Response Submit(List<BralaNo.Position> positions, string client, Decimal? sum, string document_id, string number, DateTime openTime, out string error)
+        internal static BralaNo.Response Submit(List<Resto.Front.Api.AlvaBex.Position> positions, string client, Decimal? sum, string document_id, string number, DateTime openTime, out string error)
         {
             // A missing sum is sent as 0, because GetValueOrDefault is called here and the field
             // is therefore never dropped by the null-skipping serializer setting.
@@ -225,7 +225,7 @@ namespace Resto.Front.Api.AlvaBex
         /// <param name="data">Категории и товары, загружаемые в BralaNo.</param>
         /// <param name="error">Сообщение об ошибке в случае, если загрузка в BralaNo завершилась неудачей.</param>
         /// <returns>Информация о ходе загрузки в BralaNo.</returns>
-        internal static BralaNo.Response LoadData(BralaNo.MenuGroup data, out string error)
+        internal static BralaNo.Response LoadData(Resto.Front.Api.AlvaBex.MenuGroup data, out string error)
         {
             // The menu tree is posted as it is, with nested groups and items, to a different path
             // prefix from the other calls.
@@ -247,7 +247,7 @@ namespace Resto.Front.Api.AlvaBex
         /// <param name="openTime">Время открытия документа возврата.</param>
         /// <param name="error">Сообщение об ошибке в случае неудачной отправки документа возврата.</param>
         /// <returns>Результат отправки возврата.</returns>
-        internal static BralaNo.Response Return(List<BralaNo.Position> positions, string client, string original_document_id, string document_id, string number, DateTime openTime, out string error)
+        internal static BralaNo.Response Return(List<Resto.Front.Api.AlvaBex.Position> positions, string client, string original_document_id, string document_id, string number, DateTime openTime, out string error)
         {
             // The wallet is always sent as 1 here, as in GetTransactionInfo. Submit sends no
             // wallet at all.
@@ -272,7 +272,7 @@ namespace Resto.Front.Api.AlvaBex
         /// <param name="text">Техническая последовательность цифр, ассоциирующая карту с клиентом.</param>
         /// <param name="error">Сообщение об ошибке в случае, если привязка не была осуществлена.</param>
         /// <returns>Статус привязки карты к клиенту в iiko.</returns>
-        internal static BralaNo.Response LinkCard(BralaNo.Customer client, string text, out string error)
+        internal static BralaNo.Response LinkCard(Resto.Front.Api.AlvaBex.Customer client, string text, out string error)
         {
             // Only the customer id and the text are sent. Other customer fields are ignored here.
             string json = BralaNo.Send(new
@@ -290,7 +290,7 @@ namespace Resto.Front.Api.AlvaBex
         /// <param name="client">ID клиента.</param>
         /// <param name="error">Сообщение об ошибке в случае, если ссылка не была отправлена.</param>
         /// <returns>Статус отправки ссылки на привязку карты к клиенту.</returns>
-        internal static BralaNo.Response SendLink(BralaNo.Customer client, out string error)
+        internal static BralaNo.Response SendLink(Resto.Front.Api.AlvaBex.Customer client, out string error)
         {
             string json = BralaNo.Send(new
             {
@@ -306,7 +306,7 @@ namespace Resto.Front.Api.AlvaBex
         /// <param name="phone">Телефон клиента.</param>
         /// <param name="error">Сообщение об ошибке в случае, если код не был отправлен.</param>
         /// <returns>Результат отправки кода.</returns>
-        internal static BralaNo.SmsResponse SendVerification(string phone, out string error)
+        internal static Resto.Front.Api.AlvaBex.SmsResponse SendVerification(string phone, out string error)
         {
             // The returned SmsResponse carries the code field, so the caller can compare it with
             // what the customer enters.
@@ -314,7 +314,7 @@ namespace Resto.Front.Api.AlvaBex
             {
                 phone = phone
             }, "POST", "iiko/sendSmsCode", out error);
-            BralaNo.SmsResponse smsResponse = JsonConvert.DeserializeObject<BralaNo.SmsResponse>(json);
+            Resto.Front.Api.AlvaBex.SmsResponse smsResponse = JsonConvert.DeserializeObject<Resto.Front.Api.AlvaBex.SmsResponse>(json);
             return smsResponse;
         }
 
@@ -324,7 +324,7 @@ namespace Resto.Front.Api.AlvaBex
         /// <param name="client">ID клиента.</param>
         /// <param name="error">Сообщение об ошибке в случае неудачной отправки ссылки для восстановления пароля.</param>
         /// <returns>Статус отправки клиенту ссылки для восстановления пароля.</returns>
-        internal static BralaNo.Response SendPassword(BralaNo.Customer client, out string error)
+        internal static BralaNo.Response SendPassword(Resto.Front.Api.AlvaBex.Customer client, out string error)
         {
             string json = BralaNo.Send(new
             {
@@ -516,7 +516,7 @@ namespace Resto.Front.Api.AlvaBex
         /// <summary>
         /// Информация о возможности начисления и списания бонусов.
         /// </summary>
-        public class TransactionInfo
+        public class TransactionParameters
         {
             /// <summary>
             /// Возможность начисления и списания бонусов:
@@ -543,12 +543,12 @@ namespace Resto.Front.Api.AlvaBex
             /// <summary>
             /// Информация о доступности начисления.
             /// </summary>
-            public BralaNo.TransactionInfo.Deposit deposit;
+            public BralaNo.TransactionParameters.Deposit deposit;
 
             /// <summary>
             /// Информация о доступности списания.
             /// </summary>
-            public BralaNo.TransactionInfo.Withdraw withdraw;
+            public BralaNo.TransactionParameters.Withdraw withdraw;
 
             /// <summary>
             /// Информация о доступности начисления.
