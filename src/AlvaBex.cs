@@ -321,18 +321,22 @@ namespace Resto.Front.Api.AlvaBex
         {
             // This runs each time the payment screen opens. Transaction info is fetched again for
             // the current positions. On error the write-off is reset to zero and withdraw to
-            // false, so the zero-spend discount is applied instead.
+            // false, so the zero-spend discount of the previous info is applied instead.
             var data = Storage.GetData(ctx.Item1.Id);
             if (data != null)
             {
                 //актуализируем информацию
-                data.transaction = BralaNo.TransactionInfo(data.client,
+                var transaction = BralaNo.TransactionInfo(data.client,
                         GetPositions(ctx.Item1), data.coupon, data.amount, out var error);
                 if (!String.IsNullOrEmpty(error))
                 {
                     ctx.Item4.ShowOkPopup("Ошибка", error);
                     data.amount = Decimal.Zero;
                     data.withdraw = false;
+                }
+                else
+                {
+                    data.transaction = transaction;
                 }
                 Storage.Save();
                 if (data.withdraw)

@@ -34,15 +34,12 @@ namespace Resto.Front.Api.AlvaBex.Properties {
             }
         }
         
-        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:8765/")]
         public string server {
             get {
                 return ((string)(this["server"]));
-            }
-            set {
-                this["server"] = value;
             }
         }
         

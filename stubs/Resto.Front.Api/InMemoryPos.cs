@@ -91,7 +91,7 @@ namespace Resto.Front.Api
         {
             var order = FindOrder(number);
             CashChequePrinting.Raise(order.Id);
-            Write("PRINT", "cheque", $"Заказ {order.Number}: {order.ProductItems.Sum(a => a.Price * a.Amount)} руб.");
+            Write("PRINT", "cheque", $"Чек заказа {order.Number}");
             order.Status = OrderStatus.Closed;
             Changed(order);
         }
