@@ -162,6 +162,7 @@ namespace BralaNoServer
                         throw new Error(404, $"Документ продажи {id} не найден");
                     sale.customer.balance += sale.spent - sale.accrued;
                     sales.Remove(id);
+                    log.WriteLine($"Возврат {id}: баланс клиента {sale.customer.id} {sale.customer.balance}");
                     return new { status = "ok" };
                 case "iiko/linkCard":
                     var customer = Find(body);
@@ -266,6 +267,7 @@ namespace BralaNoServer
             var accrued = Math.Floor((total - sum) / 10);
             customer.balance += accrued - spent;
             sales[documentId] = new Sale { customer = customer, spent = spent, accrued = accrued };
+            log.WriteLine($"Продажа {documentId}: списано {spent}, начислено {accrued}, баланс клиента {customer.id} {customer.balance}");
             return new { status = "ok" };
         }
     }
