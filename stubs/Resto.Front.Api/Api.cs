@@ -124,8 +124,9 @@ namespace Resto.Front.Api.Attributes
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class PluginLicenseModuleIdAttribute : Attribute
     {
-        public PluginLicenseModuleIdAttribute(int moduleId) => ModuleId = moduleId;
-        public int ModuleId { get; }
+        public PluginLicenseModuleIdAttribute(int moduleId)
+        {
+        }
     }
 }
 
@@ -299,7 +300,6 @@ namespace Resto.Front.Api.Data.Screens
 
     public interface IOrderEditScreen : IScreen
     {
-        IOrder Order { get; }
     }
 }
 
