@@ -133,7 +133,7 @@ namespace Resto.Front.Api.AlvaBex
 
         /// <summary>
         /// Common transport for every call: posts the request as JSON and returns the raw response
-        /// text. When the server answers with an error status and a body, that body is still
+        /// text. When the server answers with an error status and a JSON body, that body is still
         /// returned, so callers deserialize an error reply into their usual result type and can
         /// read success and message from it.
         /// </summary>
@@ -186,9 +186,21 @@ namespace Resto.Front.Api.AlvaBex
                 {
                     string end = new StreamReader(responseStream).ReadToEnd();
                     PluginContext.Log.Info(end);
-                    BralaNo.Response response = JsonConvert.DeserializeObject<BralaNo.Response>(end);
-                    // A readable message from a JSON error reply is preferred. When the reply is
-                    // not JSON or has no message, the whole raw body becomes the error text.
+                    BralaNo.Response response;
+                    try
+                    {
+                        response = JsonConvert.DeserializeObject<BralaNo.Response>(end);
+                    }
+                    catch (JsonException)
+                    {
+                        // A reply that is not JSON, such as an HTML page, becomes the error text,
+                        // and the caller receives an empty reply, which it reads as null.
+                        error = end;
+                        return String.Empty;
+                    }
+                    // A readable message from a JSON error reply is preferred. When the reply has
+                    // no message, the whole raw body becomes the error text, or the exception text
+                    // when the body is empty.
                     if (!string.IsNullOrEmpty(response?.message))
                     {
                         string message = response.message;
@@ -196,25 +208,26 @@ namespace Resto.Front.Api.AlvaBex
                     }
                     else
                     {
-                        error = end;
+                        error = String.IsNullOrEmpty(end) ? ex.Message : end;
                     }
                     // The error body is returned rather than null, so the caller's deserialization
                     // still yields an object, usually with success false.
                     return end;
                 }
                 // With no server reply there is nothing to parse. The operator gets a message on
-                // the terminal, and the caller receives null with the exception text in error.
+                // the terminal, and the caller receives an empty reply, which it reads as null,
+                // with the exception text in error.
                 error = ex.Message;
                 PluginContext.Operations.AddErrorMessage("Ошибка сервера: " + ex.Message, AlvaBex.PluginName, new TimeSpan?());
                 PluginContext.Log.Error(ex.ToString());
-                return null;
+                return String.Empty;
 
             }
             catch (Exception ex)
             {
                 PluginContext.Log.Error(ex.ToString());
                 error = ex.Message;
-                return null;
+                return String.Empty;
 
             }
         }

@@ -162,6 +162,16 @@ namespace Resto.Front.Api.AlvaBex.Tests
             Assert.Contains("POPUP [Ошибка] Купон NOPE не найден", Output);
             Assert.False(data.withdraw);
             Assert.Null(BralaNoSum(1));
+
+            // A page that is not JSON (the service's host answers one for a host name that it does not
+            // serve), and then no reply at all.
+            data.coupon = null;
+            Settings.Default["server"] = Settings.Default.server.Replace("127.0.0.1", "localhost");
+            pos.OpenPaymentScreen(1);
+            Assert.Contains("POPUP [Ошибка] <h1>Bad Request (Invalid host)</h1>", Output);
+            service.Dispose();
+            pos.OpenPaymentScreen(1);
+            Assert.Contains("ERROR [BralaNo] Ошибка сервера", Output);
         }
 
         [Fact]
