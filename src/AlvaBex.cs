@@ -385,9 +385,9 @@ namespace Resto.Front.Api.AlvaBex
                     edditor.ChangePaymentItemSum(sum, min, max, item, order);
                 }
 
-                // Changes are submitted under a user authenticated by a fixed PIN rather than the
+                // Changes are submitted under the user whose PIN is the pin setting rather than the
                 // current cashier.
-                operations.SubmitChanges(operations.AuthenticateByPin("12344321"), edditor);
+                operations.SubmitChanges(operations.AuthenticateByPin(Settings.Default.pin), edditor);
             }
             else
             {
@@ -398,7 +398,7 @@ namespace Resto.Front.Api.AlvaBex
                     var pay = edditor.AddPaymentItem(sum, null, type, order);
                     //обновляем информацию
                     edditor.ChangePaymentItemSum(sum, min, max, pay, order);
-                    operations.SubmitChanges(operations.AuthenticateByPin("12344321"), edditor);
+                    operations.SubmitChanges(operations.AuthenticateByPin(Settings.Default.pin), edditor);
                 }
             }
         }

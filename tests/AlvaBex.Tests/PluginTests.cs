@@ -134,6 +134,7 @@ namespace Resto.Front.Api.AlvaBex.Tests
         [Fact]
         public void PaymentScreen_SetsTheBralaNoLineToTheDiscount()
         {
+            Settings.Default["pin"] = "5555";
             Start();
             var data = Store(1, 150);
             pos.OpenPaymentScreen(1);
@@ -148,7 +149,7 @@ namespace Resto.Front.Api.AlvaBex.Tests
             data.coupon = null;
             pos.OpenPaymentScreen(1);
             Assert.Null(BralaNoSum(1));
-            Assert.Contains("INFO [pos] Изменения внесены пользователем Администратор", Output);
+            Assert.Contains("INFO [pos] Изменения внесены пользователем Менеджер", Output);
         }
 
         [Fact]
