@@ -509,13 +509,12 @@ namespace Resto.Front.Api.AlvaBex
                             ctx.Item3.ShowOkPopup("Ошибка", error);
                         }
                         // A non-empty message in the refreshed info is taken as a rejected coupon:
-                        // the coupon is cleared and the previous transaction kept. This also
-                        // happens when info is null, because the null-conditional then gives null
-                        // and the else branch stores null.
+                        // the coupon is cleared and the previous transaction kept. When no info
+                        // came back, the coupon and the previous transaction are both kept.
                         if (!string.IsNullOrEmpty(info?.message)) {
                             data.coupon = null;
                         }
-                        else
+                        else if (info != null)
                         {
                             data.transaction = info;
                         }
@@ -553,8 +552,9 @@ namespace Resto.Front.Api.AlvaBex
             }
             catch (Exception ex)
             {
-                // Any exception in the flow is only logged; the cashier sees no message.
+                // Any exception in the flow is logged and shown to the cashier.
                 PluginContext.Log.Error(ex.ToString());
+                PluginContext.Operations.AddErrorMessage(ex.Message, PluginName);
             }
         }
 
@@ -697,7 +697,7 @@ namespace Resto.Front.Api.AlvaBex
             {
                 // A deleted order with stored data is reported to the service as a return against
                 // the document_id saved at cheque printing. If the cheque was never printed,
-                // document_id is null. The result and the error are not used.
+                // document_id is null. The result is not used; an error is shown.
                 if (value.Entity?.Status == OrderStatus.Deleted)
                 {
                     var order = value.Entity;
@@ -708,6 +708,10 @@ namespace Resto.Front.Api.AlvaBex
                         var ret = BralaNo.Return(positions, data.client.id, data.document_id,
                             order.Id.ToString() + "_" + DateTime.Now.ToString("ddMMyyyyHHmmss"),
                             order.Tables.FirstOrDefault()?.Number + "-" + order.Number, DateTime.Now, out var Error);
+                        if (!String.IsNullOrEmpty(Error))
+                        {
+                            PluginContext.Operations.AddErrorMessage(Error, PluginName);
+                        }
                     }
                 }
             }

@@ -88,6 +88,10 @@ namespace Resto.Front.Api.AlvaBex
                                 {
                                     first = false;
                                 }
+                                else
+                                {
+                                    return;
+                                }
                                 continue;
                             }
                             break;

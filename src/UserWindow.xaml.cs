@@ -144,7 +144,7 @@ namespace Resto.Front.Api.AlvaBex
             data.withdraw = amount > 0;
             if (data.transaction.calculateToSpendMark != 0)
             {
-                data.transaction = BralaNo.TransactionInfo(data.client, AlvaBex.GetPositions(PluginContext.Operations.GetOrderById(orderId)), data.coupon, data.amount, out string errorMessage);
+                data.transaction = BralaNo.TransactionInfo(data.client, AlvaBex.GetPositions(PluginContext.Operations.GetOrderById(orderId)), data.coupon, data.amount, out string errorMessage) ?? data.transaction;
             }
             data.transaction.resultCash = data.withdraw ? data.transaction.notZeroSpend.resultCash.Aggregate((a, b) => a + "\r\n" + b) : data.transaction.zeroSpend.resultCash.Aggregate((a, b) => a + "\r\n" + b);
             data.transaction.resultMark = data.withdraw ? data.transaction.notZeroSpend.resultMark.Aggregate((a, b) => a + "\r\n" + b) : data.transaction.zeroSpend.resultMark.Aggregate((a, b) => a + "\r\n" + b);
@@ -166,7 +166,7 @@ namespace Resto.Front.Api.AlvaBex
             HandleInput(()=> {
                 var result = vm.ShowInputDialog("Введите количество", Data.View.InputDialogTypes.Numpad);
                 var number = (result as Data.View.NumberInputDialogResult)?.Number;
-                if (number > data.transaction.maxMarkCanSpend)
+                if (number == null || number > data.transaction.maxMarkCanSpend)
                 {
                     return;
                 }
@@ -178,7 +178,7 @@ namespace Resto.Front.Api.AlvaBex
                 ((System.Windows.Controls.TextBlock)sender).Text = number.GetValueOrDefault().ToString();
                 if (!string.IsNullOrEmpty(number.ToString()))
                 {
-                    data.transaction = BralaNo.TransactionInfo(data.client, AlvaBex.GetPositions(PluginContext.Operations.GetOrderById(orderId)), data.coupon, data.amount, out string errorMessage);
+                    data.transaction = BralaNo.TransactionInfo(data.client, AlvaBex.GetPositions(PluginContext.Operations.GetOrderById(orderId)), data.coupon, data.amount, out string errorMessage) ?? data.transaction;
                     if (!string.IsNullOrEmpty(errorMessage))
                     {
                         vm.ShowOkPopup("Ошибка", errorMessage);
@@ -204,7 +204,7 @@ namespace Resto.Front.Api.AlvaBex
                     {
                         data.coupon = null;
                     }
-                    else
+                    else if (transaction != null)
                     {
                         data.coupon = result;
                         data.transaction = transaction;
@@ -258,7 +258,7 @@ namespace Resto.Front.Api.AlvaBex
                     {
                         data.coupon = null;
                     }
-                    else
+                    else if (transaction != null)
                     {
                         data.transaction = transaction;
                     }
