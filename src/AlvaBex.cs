@@ -872,7 +872,7 @@ namespace Resto.Front.Api.AlvaBex
         public string qrCode { get; set; }
     }
 
-    public class BralaNoReigsterData
+    public class BralaNoRegisterData
     {
         public string login { get; set; }
         public string name { get; set; }

@@ -65,7 +65,7 @@ namespace Resto.Front.Api.AlvaBex
         /// <param name="data">Данные о регистрации.</param>
         /// <param name="error">Сообщение об ошибке, возникшей во время регистрации.</param>
         /// <returns>Результат регистрации.</returns>
-        internal static Resto.Front.Api.AlvaBex.Response Register(BralaNoReigsterData data, out string error, string code = null)
+        internal static Resto.Front.Api.AlvaBex.Response Register(BralaNoRegisterData data, out string error, string code = null)
         {
             // When code is null it is left out of the request entirely, rather than sent as null.
             string json = BralaNo.Send(new

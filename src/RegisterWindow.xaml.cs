@@ -18,7 +18,7 @@ namespace Resto.Front.Api.AlvaBex
         public bool Result { get; set; }
         public string Phone { get; set; }
 
-        public BralaNoReigsterData data = new BralaNoReigsterData();
+        public BralaNoRegisterData data = new BralaNoRegisterData();
 
         public RegisterWindow(IViewManager vm)
         {
