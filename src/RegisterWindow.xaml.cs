@@ -37,7 +37,7 @@ namespace Resto.Front.Api.AlvaBex
             Close();
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void RegisterClick(object sender, RoutedEventArgs e)
         {
             HandleInput(() =>
             {
@@ -164,13 +164,13 @@ namespace Resto.Front.Api.AlvaBex
                 WindowState = WindowState.Normal;
             }
         }
-        private void CheckBox_Checked(object sender, RoutedEventArgs e)
+        private void MaleChecked(object sender, RoutedEventArgs e)
         {
             data.male = true;
             female.IsChecked = false;
         }
 
-        private void CheckBox_Checked_1(object sender, RoutedEventArgs e)
+        private void FemaleChecked(object sender, RoutedEventArgs e)
         {
             data.male = false;
             male.IsChecked = false;

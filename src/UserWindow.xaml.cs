@@ -154,14 +154,14 @@ namespace Resto.Front.Api.AlvaBex
 
         public bool Success { get; set; }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void ResetClick(object sender, RoutedEventArgs e)
         {
             AlvaBex.Storage.RemoveData(orderId);
             AlvaBex.Storage.Save();
             Close();
         }
 
-        private void TextBlock_MouseDown(object sender, MouseButtonEventArgs e)
+        private void AmountMouseDown(object sender, MouseButtonEventArgs e)
         {
             HandleInput(()=> {
                 var result = vm.ShowInputDialog("Введите количество", Data.View.InputDialogTypes.Numpad);
@@ -188,7 +188,7 @@ namespace Resto.Front.Api.AlvaBex
                 }
             });
         }
-        private void TextBlock_MouseDown1(object sender, MouseButtonEventArgs e)
+        private void CouponMouseDown(object sender, MouseButtonEventArgs e)
         {
             HandleInput(() => {
                 var result = vm.ShowKeyboard("Введите купон", "", true, int.MaxValue, false, false);
@@ -299,7 +299,7 @@ namespace Resto.Front.Api.AlvaBex
             });
         }
 
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void NoWithdrawClick(object sender, RoutedEventArgs e)
         {
             SetAmount(0);
         }
