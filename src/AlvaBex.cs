@@ -177,17 +177,17 @@ namespace Resto.Front.Api.AlvaBex
             foreach (var cat in categories)
             {
                 // Достаем все продукты и категории
-                var products2 = GetMenuGroup(cat.GetChildProducts().ToList(), cat.GetChildGroups().ToList());
+                var group = GetMenuGroup(cat.GetChildProducts().ToList(), cat.GetChildGroups().ToList());
                 // Groups that have no active products and no non-empty subgroups come back as null
                 // and are left out.
-                if (products2 == null)
+                if (group == null)
                 {
                     continue;
                 }
-                products2.name = cat.Name;
-                products2.groupId = cat.Id.ToString();
+                group.name = cat.Name;
+                group.groupId = cat.Id.ToString();
                 // Рекурсивно добавляем в результат
-                result.categories.Add(products2);
+                result.categories.Add(group);
             }
 
             // Добавляем просты продукты (напитки, соки)
@@ -368,7 +368,7 @@ namespace Resto.Front.Api.AlvaBex
             // If the line exists, a zero sum removes it and any other sum changes it. If it is
             // absent, it is added only for a non-zero sum. When there is nothing to change, no
             // edit is submitted.
-            var edditor = operations.CreateEditSession();
+            var editor = operations.CreateEditSession();
             //Ищем строку оплаты
             var item = order.Payments.FirstOrDefault(a => a.Type.Id == type.Id);
             //удаляем строку оплаты
@@ -377,17 +377,17 @@ namespace Resto.Front.Api.AlvaBex
                 if (sum == Decimal.Zero)
                 {
                     PluginContext.Log.InfoFormat("Delete type {0}", item.Type.Name);
-                    edditor.DeletePaymentItem(item, order);
+                    editor.DeletePaymentItem(item, order);
                 }
                 else
                 {
                     PluginContext.Log.InfoFormat("Change type {0}", item.Type.Name);
-                    edditor.ChangePaymentItemSum(sum, min, max, item, order);
+                    editor.ChangePaymentItemSum(sum, min, max, item, order);
                 }
 
                 // Changes are submitted under the user whose PIN is the pin setting rather than the
                 // current cashier.
-                operations.SubmitChanges(operations.AuthenticateByPin(Settings.Default.pin), edditor);
+                operations.SubmitChanges(operations.AuthenticateByPin(Settings.Default.pin), editor);
             }
             else
             {
@@ -395,10 +395,10 @@ namespace Resto.Front.Api.AlvaBex
                 {
                     PluginContext.Log.InfoFormat("add type {0}", type.Name);
                     //добавляем строку
-                    var pay = edditor.AddPaymentItem(sum, null, type, order);
+                    var pay = editor.AddPaymentItem(sum, null, type, order);
                     //обновляем информацию
-                    edditor.ChangePaymentItemSum(sum, min, max, pay, order);
-                    operations.SubmitChanges(operations.AuthenticateByPin(Settings.Default.pin), edditor);
+                    editor.ChangePaymentItemSum(sum, min, max, pay, order);
+                    operations.SubmitChanges(operations.AuthenticateByPin(Settings.Default.pin), editor);
                 }
             }
         }
@@ -707,10 +707,10 @@ namespace Resto.Front.Api.AlvaBex
                         var positions = GetPositions(order);
                         var ret = BralaNo.Return(positions, data.client.id, data.document_id,
                             order.Id.ToString() + "_" + DateTime.Now.ToString("ddMMyyyyHHmmss"),
-                            order.Tables.FirstOrDefault()?.Number + "-" + order.Number, DateTime.Now, out var Error);
-                        if (!String.IsNullOrEmpty(Error))
+                            order.Tables.FirstOrDefault()?.Number + "-" + order.Number, DateTime.Now, out var error);
+                        if (!String.IsNullOrEmpty(error))
                         {
-                            PluginContext.Operations.AddErrorMessage(Error, PluginName);
+                            PluginContext.Operations.AddErrorMessage(error, PluginName);
                         }
                     }
                 }

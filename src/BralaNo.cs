@@ -143,11 +143,11 @@ namespace Resto.Front.Api.AlvaBex
             {
                 // Null fields are left out of the JSON rather than sent as null, so an optional
                 // value such as the registration code is simply absent when it is not given.
-                string json1 = JsonConvert.SerializeObject(request, new JsonSerializerSettings()
+                string body = JsonConvert.SerializeObject(request, new JsonSerializerSettings()
                 {
                     NullValueHandling = NullValueHandling.Ignore
                 });
-                string str = Settings.Default.server.TrimEnd('/') + "/" + path.TrimStart('/');
+                string url = Settings.Default.server.TrimEnd('/') + "/" + path.TrimStart('/');
                 System.Net.WebClient webClient = new System.Net.WebClient();
                 webClient.Headers.Add("Content-Type", "application/json");
                 // The key header is added only once a key is saved. Activation works without it
@@ -163,18 +163,18 @@ namespace Resto.Front.Api.AlvaBex
                 // UTF-8 is set so that Cyrillic names of goods and customers are sent and read
                 // correctly.
                 webClient.Encoding = System.Text.Encoding.UTF8;
-                PluginContext.Log.Info(str);
+                PluginContext.Log.Info(url);
                 // The activation request carries the key in its body, so that body is written to
                 // the log as a placeholder instead of the real content.
-                PluginContext.Log.Info(path.TrimStart('/') == "iiko/activateApiKey" ? "<hidden>" : json1);
-                string str1 = webClient.UploadString(str, method, json1);
+                PluginContext.Log.Info(path.TrimStart('/') == "iiko/activateApiKey" ? "<hidden>" : body);
+                string reply = webClient.UploadString(url, method, body);
                 // The full server reply is logged on success. Error replies are logged in the
                 // catch branch instead.
-                PluginContext.Log.Info(str1);
+                PluginContext.Log.Info(reply);
                 // A null error means the HTTP exchange succeeded. The server may still report
                 // success false in the body.
                 error = null;
-                return str1;
+                return reply;
             }
             catch (System.Net.WebException ex)
             {
@@ -184,18 +184,18 @@ namespace Resto.Front.Api.AlvaBex
                 Stream responseStream = ex.Response?.GetResponseStream();
                 if (responseStream != null)
                 {
-                    string end = new StreamReader(responseStream).ReadToEnd();
-                    PluginContext.Log.Info(end);
+                    string reply = new StreamReader(responseStream).ReadToEnd();
+                    PluginContext.Log.Info(reply);
                     BralaNo.Response response;
                     try
                     {
-                        response = JsonConvert.DeserializeObject<BralaNo.Response>(end);
+                        response = JsonConvert.DeserializeObject<BralaNo.Response>(reply);
                     }
                     catch (JsonException)
                     {
                         // A reply that is not JSON, such as an HTML page, becomes the error text,
                         // and the caller receives an empty reply, which it reads as null.
-                        error = end;
+                        error = reply;
                         return String.Empty;
                     }
                     // A readable message from a JSON error reply is preferred. When the reply has
@@ -208,11 +208,11 @@ namespace Resto.Front.Api.AlvaBex
                     }
                     else
                     {
-                        error = String.IsNullOrEmpty(end) ? ex.Message : end;
+                        error = String.IsNullOrEmpty(reply) ? ex.Message : reply;
                     }
                     // The error body is returned rather than null, so the caller's deserialization
                     // still yields an object, usually with success false.
-                    return end;
+                    return reply;
                 }
                 // With no server reply there is nothing to parse. The operator gets a message on
                 // the terminal, and the caller receives an empty reply, which it reads as null,

@@ -68,12 +68,12 @@ namespace Resto.Front.Api.AlvaBex
                                 if (string.IsNullOrEmpty(sms?.code))
                                     return;
                             }
-                            var choise = vm.ShowChooserPopup("Выберите", new List<string>() { "Ввести код из смс", "Отправить повторно" }, -1);
-                            if (choise == -1)
+                            var choice = vm.ShowChooserPopup("Выберите", new List<string>() { "Ввести код из смс", "Отправить повторно" }, -1);
+                            if (choice == -1)
                             {
                                 return;
                             }
-                            else if (choise == 1)
+                            else if (choice == 1)
                             {
                                 first = true;
                                 continue;

@@ -110,18 +110,18 @@ namespace Resto.Front.Api.AlvaBex
                             Data.View.StringInputDialogResult)?.Result;
                         if (code != sms.code)
                         {
-                            var choise = vm.ShowChooserPopup("Неправильный код из смс\r\nВыберите действие", new List<string>() {"Ввести заново", "Отправить повторно"}, -1);
-                            if (choise == -1)
+                            var choice = vm.ShowChooserPopup("Неправильный код из смс\r\nВыберите действие", new List<string>() {"Ввести заново", "Отправить повторно"}, -1);
+                            if (choice == -1)
                             {
                                 data.withdraw = false;
                                 data.amount = 0m;
                                 return;
                             }
-                            else if (choise == 0)
+                            else if (choice == 0)
                             {
                                 continue;
                             }
-                            else if (choise == 1)
+                            else if (choice == 1)
                             {
                                 first = true;
                                 continue;
