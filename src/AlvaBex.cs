@@ -137,7 +137,7 @@ namespace Resto.Front.Api.AlvaBex
         private void LoadMenu((IViewManager, IReceiptPrinter) obj)
         {
             // The result of the load status is not used; only an error stops the upload.
-            var result = BralaNo.GetLoadStatus(out string error);
+            BralaNo.GetLoadStatus(out string error);
             if (!string.IsNullOrEmpty(error))
             {
                 obj.Item1.ShowOkPopup("Ошибка", error);
@@ -250,7 +250,7 @@ namespace Resto.Front.Api.AlvaBex
             {
                 var order = PluginContext.Operations.GetOrderById(orderId);
                 //отмена опталы
-                if (order.Payments.FirstOrDefault(a => a.Type.Id == PaymentType.Id) == null & data.withdraw)
+                if (order.Payments.FirstOrDefault(a => a.Type.Id == PaymentType.Id) == null && data.withdraw)
                 {
                     Storage.RemoveData(orderId);
                     Storage.Save();
@@ -264,7 +264,7 @@ namespace Resto.Front.Api.AlvaBex
                 // "<guid>_05031524143000" for 5 Mar 2024 14:30:00. Two prints of one order within
                 // the same second give the same id. It is saved before Submit so a later
                 // cancellation can refer to it.
-                var doc_id = $"{order.Id.ToString()}_{DateTime.Now.ToString("ddMMyyyyHHmmss")}";
+                var doc_id = $"{order.Id}_{DateTime.Now.ToString("ddMMyyyyHHmmss")}";
                 data.document_id = doc_id;
                 Storage.Save();
                 BralaNo.Submit(GetPositions(order),
@@ -568,9 +568,8 @@ namespace Resto.Front.Api.AlvaBex
             var result = new List<Position>();
             foreach (var root in order.Items.Where(a => a.Deleted == false))
             {
-                if (root is IOrderProductItem)
+                if (root is IOrderProductItem product)
                 {
-                    var product = root as IOrderProductItem;
                     result.Add(new Position
                     {
                         name = product.Product.Name,
@@ -590,9 +589,8 @@ namespace Resto.Front.Api.AlvaBex
                     }
                 }
 
-                if (root is IOrderCompoundItem)
+                if (root is IOrderCompoundItem compound)
                 {
-                    var compound = root as IOrderCompoundItem;
                     if (compound.PrimaryComponent != null)
                     {
                         result.Add(new Position
@@ -705,7 +703,7 @@ namespace Resto.Front.Api.AlvaBex
                     if (data != null)
                     {
                         var positions = GetPositions(order);
-                        var ret = BralaNo.Return(positions, data.client.id, data.document_id,
+                        BralaNo.Return(positions, data.client.id, data.document_id,
                             order.Id.ToString() + "_" + DateTime.Now.ToString("ddMMyyyyHHmmss"),
                             order.Tables.FirstOrDefault()?.Number + "-" + order.Number, DateTime.Now, out var error);
                         if (!String.IsNullOrEmpty(error))

@@ -27,7 +27,7 @@ namespace Resto.Front.Api.AlvaBex
                 api_key = api_key,
                 store = new
                 {
-                    id = PluginContext.Operations.GetHostRestaurant().DepartmentId.ToString() + "_" + (object)PluginContext.Operations.GetHostTerminalsGroup().Id,
+                    id = PluginContext.Operations.GetHostRestaurant().DepartmentId.ToString() + "_" + PluginContext.Operations.GetHostTerminalsGroup().Id,
                     title = PluginContext.Operations.GetHostRestaurant().Name + " (" + PluginContext.Operations.GetHostTerminalsGroup().Name + ")"
                 },
                 cashbox = new
@@ -36,8 +36,7 @@ namespace Resto.Front.Api.AlvaBex
                     title = PluginContext.Operations.GetHostTerminalPointsOfSale()[0].Name
                 }
             }, "POST", "iiko/activateApiKey", out error);
-            Resto.Front.Api.AlvaBex.Response response = JsonConvert.DeserializeObject<Resto.Front.Api.AlvaBex.Response>(json);
-            return response;
+            return JsonConvert.DeserializeObject<Resto.Front.Api.AlvaBex.Response>(json);
 
         }
 
@@ -55,8 +54,7 @@ namespace Resto.Front.Api.AlvaBex
             {
                 search = search
             }, "POST", "iiko/search", out error);
-            Resto.Front.Api.AlvaBex.SearchResponse response = JsonConvert.DeserializeObject<Resto.Front.Api.AlvaBex.SearchResponse>(json);
-            return response;
+            return JsonConvert.DeserializeObject<Resto.Front.Api.AlvaBex.SearchResponse>(json);
         }
 
         /// <summary>
@@ -73,8 +71,7 @@ namespace Resto.Front.Api.AlvaBex
                 data = data,
                 code = code
             }, "POST", "iiko/registerCustomer", out error);
-            Resto.Front.Api.AlvaBex.Response response = JsonConvert.DeserializeObject<Resto.Front.Api.AlvaBex.Response>(json);
-            return response;
+            return JsonConvert.DeserializeObject<Resto.Front.Api.AlvaBex.Response>(json);
         }
 
         /// <summary>
@@ -99,8 +96,7 @@ namespace Resto.Front.Api.AlvaBex
                 coupon = couponNumber,
                 sum = amount
             }, "POST", "iiko/getTransactionParameters", out error);
-            Resto.Front.Api.AlvaBex.TransactionInfo transactionInfo = JsonConvert.DeserializeObject<Resto.Front.Api.AlvaBex.TransactionInfo>(json);
-            return transactionInfo;
+            return JsonConvert.DeserializeObject<Resto.Front.Api.AlvaBex.TransactionInfo>(json);
         }
 
         /// <summary>
@@ -127,8 +123,7 @@ namespace Resto.Front.Api.AlvaBex
                 number = number,
                 openTime = openTime.ToString("yyyy-MM-dd HH:mm:ss")
             }, "POST", "iiko/setSellDocument", out error);
-            BralaNo.Response response = JsonConvert.DeserializeObject<BralaNo.Response>(json);
-            return response;
+            return JsonConvert.DeserializeObject<BralaNo.Response>(json);
         }
 
         /// <summary>
@@ -156,7 +151,7 @@ namespace Resto.Front.Api.AlvaBex
                     webClient.Headers.Add("BM-ApiKey", Settings.Default.api_key);
                 // This store id must be built the same way as the id sent on activation:
                 // department id, an underscore, then the terminal group id.
-                webClient.Headers.Add("BM-StoreId", PluginContext.Operations.GetHostRestaurant().DepartmentId.ToString() + "_" + (object)PluginContext.Operations.GetHostTerminalsGroup().Id);
+                webClient.Headers.Add("BM-StoreId", PluginContext.Operations.GetHostRestaurant().DepartmentId.ToString() + "_" + PluginContext.Operations.GetHostTerminalsGroup().Id);
                 // Only the first point of sale of the terminal is used, the same one reported on
                 // activation.
                 webClient.Headers.Add("BM-CashBoxId", PluginContext.Operations.GetHostTerminalPointsOfSale()[0].Id.ToString());
@@ -203,8 +198,7 @@ namespace Resto.Front.Api.AlvaBex
                     // when the body is empty.
                     if (!string.IsNullOrEmpty(response?.message))
                     {
-                        string message = response.message;
-                        error = message;
+                        error = response.message;
                     }
                     else
                     {
@@ -218,7 +212,7 @@ namespace Resto.Front.Api.AlvaBex
                 // the terminal, and the caller receives an empty reply, which it reads as null,
                 // with the exception text in error.
                 error = ex.Message;
-                PluginContext.Operations.AddErrorMessage("Ошибка сервера: " + ex.Message, AlvaBex.PluginName, new TimeSpan?());
+                PluginContext.Operations.AddErrorMessage("Ошибка сервера: " + ex.Message, AlvaBex.PluginName);
                 PluginContext.Log.Error(ex.ToString());
                 return String.Empty;
 
@@ -245,8 +239,7 @@ namespace Resto.Front.Api.AlvaBex
             string json = BralaNo.Send(data, "POST", "position_load_iiko/loadPositions", out error);
             // The reply is read as SmsResponse so that the status field is filled. Callers must
             // cast the Response to SmsResponse to reach it.
-            BralaNo.SmsResponse smsResponse = JsonConvert.DeserializeObject<BralaNo.SmsResponse>(json);
-            return smsResponse;
+            return JsonConvert.DeserializeObject<BralaNo.SmsResponse>(json);
         }
 
         /// <summary>
@@ -274,8 +267,7 @@ namespace Resto.Front.Api.AlvaBex
                 number = number,
                 openTime = openTime.ToString("yyyy-MM-dd HH:mm:ss")
             }, "POST", "iiko/setReturnSellDocument", out error);
-            BralaNo.Response response = JsonConvert.DeserializeObject<BralaNo.Response>(json);
-            return response;
+            return JsonConvert.DeserializeObject<BralaNo.Response>(json);
         }
 
         /// <summary>
@@ -293,8 +285,7 @@ namespace Resto.Front.Api.AlvaBex
                 client = client.id,
                 text = text
             }, "POST", "iiko/linkCard", out error);
-            BralaNo.Response response = JsonConvert.DeserializeObject<BralaNo.Response>(json);
-            return response;
+            return JsonConvert.DeserializeObject<BralaNo.Response>(json);
         }
 
         /// <summary>
@@ -309,8 +300,7 @@ namespace Resto.Front.Api.AlvaBex
             {
                 client = client.id
             }, "POST", "iiko/sendSmsLinkToCard", out error);
-            BralaNo.Response response = JsonConvert.DeserializeObject<BralaNo.Response>(json);
-            return response;
+            return JsonConvert.DeserializeObject<BralaNo.Response>(json);
         }
 
         /// <summary>
@@ -327,8 +317,7 @@ namespace Resto.Front.Api.AlvaBex
             {
                 phone = phone
             }, "POST", "iiko/sendSmsCode", out error);
-            Resto.Front.Api.AlvaBex.SmsResponse smsResponse = JsonConvert.DeserializeObject<Resto.Front.Api.AlvaBex.SmsResponse>(json);
-            return smsResponse;
+            return JsonConvert.DeserializeObject<Resto.Front.Api.AlvaBex.SmsResponse>(json);
         }
 
         /// <summary>
@@ -343,8 +332,7 @@ namespace Resto.Front.Api.AlvaBex
             {
                 client = client.id
             }, "POST", "iiko/sendSmsPasswordRecovery", out error);
-            BralaNo.Response response = JsonConvert.DeserializeObject<BralaNo.Response>(json);
-            return response;
+            return JsonConvert.DeserializeObject<BralaNo.Response>(json);
         }
 
         /// <summary>
@@ -360,8 +348,7 @@ namespace Resto.Front.Api.AlvaBex
             }, "POST", "position_load_iiko/getLoadStatus", out error);
             // Read as SmsResponse for the same reason as in LoadData, so that status is available
             // after a cast.
-            BralaNo.SmsResponse smsResponse = JsonConvert.DeserializeObject<BralaNo.SmsResponse>(json);
-            return smsResponse;
+            return JsonConvert.DeserializeObject<BralaNo.SmsResponse>(json);
 
         }
 

@@ -27,9 +27,9 @@ namespace Resto.Front.Api.AlvaBex
             DataContext = data;
             var currentScreen = Screen.FromPoint(new Point((int)Left, (int)Top));
 
-            Width = (int)(Settings.Default.register_window_width / 100m * (decimal) currentScreen.WorkingArea.Width);
+            Width = (int)(Settings.Default.register_window_width / 100m * currentScreen.WorkingArea.Width);
 
-            Height = (int)(Settings.Default.register_window_height / 100m * (decimal) currentScreen.WorkingArea.Height);
+            Height = (int)(Settings.Default.register_window_height / 100m * currentScreen.WorkingArea.Height);
         }
 
         private void CloseButtonClick(object sender, RoutedEventArgs e)
@@ -46,9 +46,7 @@ namespace Resto.Front.Api.AlvaBex
                     vm.ShowOkPopup("Ошибка", "Необходимо заполнить обязательные поля: телефон, имя");
                     return;
                 }
-                Response register;
-                string errorMessage;
-                register = BralaNo.Register(data, out errorMessage);
+                var register = BralaNo.Register(data, out var errorMessage);
                 if (!string.IsNullOrEmpty(errorMessage))
                 {
                     if (register.type == "NeedSmsVerificationException" && vm.ShowYesNoPopup("Внимание", errorMessage))
@@ -157,7 +155,7 @@ namespace Resto.Front.Api.AlvaBex
                     vm.ShowOkPopup("Внимание", "Минимальная длина строки для ввода 2 символа");
                     return;
                 }
-                ((System.Windows.Controls.TextBlock)sender).Text = value?.ToString();
+                ((System.Windows.Controls.TextBlock)sender).Text = value;
             }
             finally
             {

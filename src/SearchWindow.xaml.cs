@@ -19,9 +19,9 @@ namespace Resto.Front.Api.AlvaBex
             this.vm = vm;
             var currentScreen = Screen.FromPoint(new Point((int)Left, (int)Top));
 
-            Width = (int)(Settings.Default.search_window_width / 100m * (decimal)currentScreen.WorkingArea.Width);
+            Width = (int)(Settings.Default.search_window_width / 100m * currentScreen.WorkingArea.Width);
 
-            Height = (int)(Settings.Default.search_window_height / 100m * (decimal)currentScreen.WorkingArea.Height);
+            Height = (int)(Settings.Default.search_window_height / 100m * currentScreen.WorkingArea.Height);
         }
 
         private void Search(string text)

@@ -30,12 +30,12 @@ namespace Resto.Front.Api.AlvaBex
             data.transaction.resultCash = storage_data.withdraw ? data.transaction.notZeroSpend.resultCash.Aggregate((a, b) => a + "\r\n" + b) : data.transaction.zeroSpend.resultCash.Aggregate((a, b) => a + "\r\n" + b);
             data.transaction.resultMark = storage_data.withdraw ? data.transaction.notZeroSpend.resultMark.Aggregate((a, b) => a + "\r\n" + b) : data.transaction.zeroSpend.resultMark.Aggregate((a, b) => a + "\r\n" + b);
             sendPassword.Visibility = data.transaction.customerIsUsePassword ? Visibility.Visible : Visibility.Hidden;
-            linkCard.Visibility = string.IsNullOrEmpty(data.transaction.customerCard?.ToString()) ? System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
+            linkCard.Visibility = string.IsNullOrEmpty(data.transaction.customerCard) ? Visibility.Visible : Visibility.Hidden;
             var currentScreen = Screen.FromPoint(new Point((int)Left, (int)Top));
 
-            Width = (int) (Settings.Default.user_window_width / 100m * (decimal)currentScreen.WorkingArea.Width);
+            Width = (int) (Settings.Default.user_window_width / 100m * currentScreen.WorkingArea.Width);
 
-            Height = (int) (Settings.Default.user_window_height / 100m * (decimal)currentScreen.WorkingArea.Height);
+            Height = (int) (Settings.Default.user_window_height / 100m * currentScreen.WorkingArea.Height);
             UpdateDataContext();
             UpdateActions();
         }
@@ -265,7 +265,7 @@ namespace Resto.Front.Api.AlvaBex
                     data.transaction.resultCash = data.withdraw ? data.transaction.notZeroSpend.resultCash.Aggregate((a, b) => a + "\r\n" + b) : data.transaction.zeroSpend.resultCash.Aggregate((a, b) => a + "\r\n" + b);
                     data.transaction.resultMark = data.withdraw ? data.transaction.notZeroSpend.resultMark.Aggregate((a, b) => a + "\r\n" + b) : data.transaction.zeroSpend.resultMark.Aggregate((a, b) => a + "\r\n" + b);
 
-                    linkCard.Visibility = string.IsNullOrEmpty(data.transaction.customerCard?.ToString()) ? System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
+                    linkCard.Visibility = string.IsNullOrEmpty(data.transaction.customerCard) ? Visibility.Visible : Visibility.Hidden;
                 }
             });
         }
